@@ -37,8 +37,10 @@ public class App : Application
         AvaloniaXamlLoader.Load(this);
 
         // The settings file decides which skin opens, so it is read before the window exists.
-        _host = new LauncherHost(Core.LauncherPaths.FromEnvironment());
-        AppLog.Initialize(_host.Settings, _host.Paths);
+        var paths = Core.LauncherPaths.FromEnvironment();
+        // The log is set up before the host, so the install engine it creates writes to it.
+        AppLog.Initialize(new SettingsStore(paths).Load(), paths);
+        _host = new LauncherHost(paths);
         // Runs before ApplyTheme so a reset theme opens as System. It also comes after
         // AppLog.Initialize because it logs.
         MigrateTheme();

@@ -158,10 +158,10 @@ public sealed partial class AppItemViewModel : ObservableObject
     public bool HasLatestNotes => !string.IsNullOrEmpty(LatestNotesUrl);
     public bool HasResolveError => !string.IsNullOrEmpty(ResolveError);
     /// <summary>
-    /// Only an Upgrade counts; a Downgrade decision does not show an update.
+    /// Only an Install decision (a newer release) counts; WouldDowngrade does not show an update.
     /// </summary>
     public bool HasUpdate => Installed is not null && Latest is not null
-                             && UpdatePolicy.Decide(Installed.Version, Latest.Version) == UpdateDecision.Upgrade;
+                             && UpdatePolicy.Decide(Installed.Version, Latest.Version) == UpdateDecision.Install;
     public bool HasError => !string.IsNullOrEmpty(Error);
 
     /// <summary>
@@ -368,12 +368,12 @@ public sealed partial class AppItemViewModel : ObservableObject
             {
                 Apply(Store, Installed);
             }
-            // KeepInstalled, or a Downgrade when allowDowngrade is false, stops here. The status
+            // UpToDate, or WouldDowngrade when allowDowngrade is false, stops here. The status
             // names the version on disk, not Latest.
-            if (decision is UpdateDecision.KeepInstalled
-                || decision == UpdateDecision.Downgrade && !allowDowngrade)
+            if (decision is UpdateDecision.UpToDate
+                || decision == UpdateDecision.WouldDowngrade && !allowDowngrade)
             {
-                if (decision == UpdateDecision.Downgrade)
+                if (decision == UpdateDecision.WouldDowngrade)
                 {
                     AppLog.For("install").Warning(
                         "Not installing {App} {Latest} over {Installed} on disk: that would be a downgrade",
@@ -452,6 +452,55 @@ public sealed partial class AppItemViewModel : ObservableObject
             // no-op. Calling Cancel on a disposed source would throw.
             _work.Dispose();
             _work = null;
+            _main.RecountGroups();
+        }
+    }
+
+    /// <summary>
+    /// Uninstalls after a confirmation, and deletes the app's data folders too when the user says so.
+    /// Refused while the app runs.
+    /// </summary>
+    [RelayCommand]
+    public async Task UninstallAsync()
+    {
+        if (Installed is null || IsBusy
+            || !await _main.ConfirmAsync($"Uninstall {DisplayName}", $"Remove {DisplayName} {Installed.Version} from {InstallDir}?"))
+        {
+            return;
+        }
+
+        // The second question is only asked when there is data to delete.
+        var dataFolders = _main.Host.Engine.DataFolders(Installed).Where(Directory.Exists).ToList();
+        var deleteData = dataFolders.Count > 0 && await _main.ConfirmAsync(
+            $"Delete data of {DisplayName}",
+            $"Also delete the settings and data {DisplayName} keeps in:\n{string.Join("\n", dataFolders)}");
+
+        IsBusy = true;
+        Error = null;
+        PhaseText = "Uninstalling";
+        try
+        {
+            await _main.Host.Engine.UninstallAsync(Installed, deleteData, CancellationToken.None);
+            _main.SetStatus($"{DisplayName} uninstalled");
+            if (InCatalogue)
+            {
+                Apply(Store, null);
+            }
+            else
+            {
+                _main.RemoveItem(this);
+            }
+        }
+        catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException)
+        {
+            Error = ex.Message;
+            AppLog.For("install").Error(ex, "Uninstalling {App} failed", Name);
+            _main.SetStatus($"{DisplayName}: {ex.Message}");
+        }
+        finally
+        {
+            IsBusy = false;
+            PhaseText = "";
             _main.RecountGroups();
         }
     }

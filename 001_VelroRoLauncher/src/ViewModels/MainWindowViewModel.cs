@@ -83,7 +83,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 			new GroupViewModel("all", "All applications", "fa-solid fa-layer-group", _ => true),
 			new GroupViewModel("installed", "Installed", "fa-solid fa-circle-check", a => a.IsInstalled),
 			new GroupViewModel("updates", "Updates", "fa-solid fa-cloud-arrow-down", a => a.HasUpdate),
-			new GroupViewModel("desktop", "Desktop apps", "fa-solid fa-window-maximize", a => a.IsDesktop, topDivider: true),
+			new GroupViewModel("desktop", "Desktop apps", "fa-solid fa-window-maximize", a => a.IsDesktop, startsSection: true),
 			new GroupViewModel("web", "Web apps", "fa-solid fa-globe", a => a.IsWeb),
 		];
 		_selectedGroup = Groups[0];
