@@ -48,7 +48,7 @@ public class App : Application
     }
 
     /// <summary>Applies the given theme at run time.</summary>
-    public static void ApplyTheme(string theme) => ThemeModes.Apply(theme);
+    public static void ApplyTheme(string? theme) => ThemeModes.Apply(theme);
 
     /// <summary>A theme saved before theme version 2 is reset to the system default.</summary>
     private void MigrateTheme()

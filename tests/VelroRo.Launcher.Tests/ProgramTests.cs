@@ -55,11 +55,48 @@ public class ProgramTests
             Assert.True(second.WaitForExit(60_000));
             Assert.Equal(0, second.ExitCode);
             await Wait.Until(() => File.Exists(Path.Combine(store.DataDir, "apps", "hello", "hello.exe")));
+            await Wait.Until(() => ReadLog(store).Contains("install: hello 1.0.0 installed"));
         }
         finally
         {
             first.Kill(entireProcessTree: true);
             first.WaitForExit();
         }
+    }
+
+    [Fact]
+    public async Task With_an_http_store_the_updater_checks_the_launchers_manifest()
+    {
+        using var store = new TestStore();
+        using var server = new Loopback(r => r.Url!.AbsolutePath switch
+        {
+            "/api/apps" => (200, "[]"),
+            "/dl/TorvoVia/stable/latest.json" => (200, """{"version":"9.0.0","assets":[]}"""),
+            _ => (404, ""),
+        });
+        File.WriteAllText(store.Paths.SettingsFile, JsonSerializer.Serialize(new { storeUrl = server.Url, updateChannel = "Stable" }));
+        using Process run = Start(store, null, "--headless");
+        try
+        {
+            await Wait.Until(() => ReadLog(store).Contains("TorvoVia 9.0.0 is available on the Stable channel"));
+        }
+        finally
+        {
+            run.Kill(entireProcessTree: true);
+            run.WaitForExit();
+        }
+    }
+
+    /// <summary>Today's log file of the running program, or "" while there is none.</summary>
+    private static string ReadLog(TestStore store)
+    {
+        string file = Path.Combine(store.DataDir, "logs", $"launcher-{DateTime.Now:yyyyMMdd}.log");
+        if (!File.Exists(file))
+        {
+            return "";
+        }
+
+        using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        return reader.ReadToEnd();
     }
 }

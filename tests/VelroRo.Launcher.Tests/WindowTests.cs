@@ -65,7 +65,16 @@ public class WindowTests
         StoreRelease v1 = store.PublishHello().Channels["stable"].Releases[0];
         using LauncherHost host = store.Host();
         MainWindowViewModel vm = await OpenAsync(host);
+        string? asked = null, tray = null;
+        vm.Confirm = (title, _) =>
+        {
+            asked = title;
+            return Task.FromResult(true);
+        };
+        vm.TrayTextChanged = text => tray = text;
 
+        await vm.HandleRequestAsync(LauncherRequest.Parse(["velroro://launch/nope"]));
+        Assert.Equal("Unknown application", asked);
         AppItemViewModel hello = await InstallHelloAsync(vm);
         Assert.Same(hello, vm.SelectedApp);
         Assert.Equal(("1.0.0", "Launch"), (hello.InstalledVersion, hello.PrimaryActionText));
@@ -75,7 +84,7 @@ public class WindowTests
         StoreRelease v11 = TestStore.Release("1.1.0", store.Zip("hello-1.1.0.zip", "hello.exe"), 2);
         store.Publish(v1, v11);
         await vm.ReloadAsync();
-        Assert.Equal(("UPDATE", 1), (hello.StatusChipText, vm.UpdatesCount));
+        Assert.Equal(("UPDATE", "VelroRo Launcher · 1 update available"), (hello.StatusChipText, tray));
         await vm.UpdateAllCommand.ExecuteAsync(null);
         Assert.Equal("1.1.0", host.Installed.Find("hello")!.Version);
 
@@ -198,5 +207,21 @@ public class WindowTests
         Assert.False(palette.IsOpen);
         Assert.Equal("notes", vm.SelectedApp?.Name);
         vm.Shutdown();
+    }
+
+    [AvaloniaFact]
+    public async Task The_logs_page_shows_recent_lines_and_the_daily_log_file()
+    {
+        using var store = new TestStore();
+        AppLog.Initialize(new LauncherSettings(), store.Paths);
+        var logs = new LogsViewModel();
+
+        AppLog.For("test").Information("Logged for {Test}", "the logs page");
+        await Wait.Until(() => logs.Recent.Any(l => l.Message == "Logged for \"the logs page\""));
+        AppLog.Shutdown();
+
+        Assert.Equal(Path.Combine(store.DataDir, "logs"), logs.Directory);
+        Assert.Equal($"launcher-{DateTime.Now:yyyyMMdd}.log", Assert.Single(logs.Files).Name);
+        Assert.Contains("Logged for", File.ReadAllText(logs.Files[0].FullName));
     }
 }
