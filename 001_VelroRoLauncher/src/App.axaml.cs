@@ -91,7 +91,6 @@ public class App : Application
             _viewModel.ExitRequested = () => Exit(desktop);
             _window = new MainWindow { DataContext = _viewModel };
             _window.Closing += OnMainWindowClosing;
-            desktop.MainWindow = _window;
             // Closing the main window no longer ends the process, so every way out must call
             // Shutdown itself, through Exit or the updater.
             desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
@@ -119,13 +118,15 @@ public class App : Application
             // window out of the taskbar; the tray icon is the way back in.
             var request = Program.StartupRequest;
             // Only a minimised start, with the tray option on and a tray icon possible, stays
-            // hidden; otherwise the window shows.
+            // hidden; otherwise the window shows. The lifetime shows its MainWindow itself after
+            // this method, so a hidden start leaves it unset.
             if (request.Minimized && host.Settings.RunInTray && !headless)
             {
                 AppLog.For("app").Information("Started minimised to the tray");
             }
             else
             {
+                desktop.MainWindow = _window;
                 _window.Show();
             }
 

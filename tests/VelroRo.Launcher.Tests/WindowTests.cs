@@ -108,10 +108,15 @@ public class WindowTests
         using LauncherHost host = store.Host();
         MainWindowViewModel vm = await OpenAsync(host);
         AppItemViewModel hello = await InstallHelloAsync(vm);
+        var changed = new List<string?>();
+        hello.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
 
         hello.IsNightly = true;
 
         Assert.Equal("Nightly", new InstalledAppsStore(host.Paths).Find("hello")!.Channel);
+        // The card's line is told to show the new channel.
+        Assert.Contains(nameof(hello.InstalledText), changed);
+        Assert.Equal("v1.0.0 · nightly", hello.InstalledText);
         await Wait.Until(() => hello.LatestVersion == "1.1.0-nightly.1");
         vm.Shutdown();
     }

@@ -122,6 +122,7 @@ public sealed partial class AppItemViewModel : ObservableObject
                 Installed.Channel = value;
                 // Persists the channel choice so it survives a restart for installed apps.
                 _main.Host.Installed.Upsert(Installed);
+                OnPropertyChanged(nameof(InstalledText));
             }
 
             // Fire and forget: a failed store fetch just leaves the choice on screen with no card under it.
