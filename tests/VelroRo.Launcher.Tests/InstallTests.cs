@@ -29,6 +29,15 @@ public class InstallTests
         InstalledApp recorded = new InstalledAppsStore(host.Paths).Find("hello")!;
         Assert.Equal(("1.0.0", "hello.exe"), (recorded.Version, recorded.Executable));
         Assert.Equal(installed.ExecutablePath(host.Paths), recorded.ExecutablePath(host.Paths));
+
+        // A record file locked at the first read is read again before anything is saved over it.
+        var later = new InstalledAppsStore(host.Paths);
+        using (File.Open(host.Paths.InstalledFile, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            Assert.Empty(later.Load());
+        }
+        later.Upsert(new InstalledApp { Name = "other" });
+        Assert.Equal(["hello", "other"], new InstalledAppsStore(host.Paths).Load().Select(a => a.Name));
     }
 
     [Fact]
@@ -108,8 +117,16 @@ public class InstallTests
     }
 
     [Fact]
-    public async Task An_http_store_sends_the_token_and_tells_a_rejected_token_from_a_missing_api_me()
+    public async Task An_http_store_sends_the_token_to_its_own_host_only_and_tells_a_rejected_token_from_a_missing_api_me()
     {
+        using var store = new TestStore();
+        string sha = store.Zip("hello.zip", "hello.exe");
+        var elsewhere = new List<string?>();
+        using var other = new Loopback(r =>
+        {
+            elsewhere.Add(r.Headers["Authorization"]);
+            return (200, "@" + Path.Combine(store.StoreDir, "hello.zip"));
+        });
         bool hasMe = true;
         using var server = new Loopback(r => (r.Url!.AbsolutePath, r.Headers["Authorization"]) switch
         {
@@ -123,6 +140,21 @@ public class InstallTests
 
         Assert.Equal("ana", (await client.GetIdentityAsync(default)).Name);
         Assert.Equal("secret", Assert.Single(await client.GetAppsAsync(default)).Name);
+
+        // The icon and the file of an app on another host are fetched without the token.
+        var settings = new SettingsStore(store.Paths);
+        LauncherSettings saved = settings.Load();
+        saved.StoreUrl = server.Url;
+        SettingsStore.ProtectToken(saved, "good");
+        settings.Save(saved);
+        using LauncherHost host = store.Host();
+        StoreRelease release = TestStore.Release("1.0.0", sha, 1);
+        release.Assets[0].Url = other.Url + "/hello.zip";
+        var app = new StoreApp { Name = "hello", IconUrl = other.Url + "/hello.png", Channels = { ["stable"] = new StoreChannel { Releases = [release] } } };
+        Assert.True(await host.Store.DownloadIconAsync(app, Path.Combine(store.Root, "hello.png"), default));
+        await host.Engine.InstallAsync(app, (await host.Engine.ResolveAsync(app, "Stable", default))!, "Stable", null, default);
+        Assert.Equal([null, null], elsewhere);
+
         client.Configure(server.Url, "bad");
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => client.GetIdentityAsync(default));
         hasMe = false;

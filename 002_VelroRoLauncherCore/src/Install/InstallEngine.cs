@@ -249,9 +249,10 @@ public sealed class InstallEngine
     private async Task DownloadAsync(ResolvedRelease release, string zipPath, IProgress<InstallProgress>? progress,
                                      CancellationToken ct)
     {
-        // The store client is used only for a remote store. A local-folder catalog and GitHub
-        // releases go through _publicHttp.
-        HttpClient client = release.Source == "store" && !_store.IsLocalFolder ? _store.Http : _publicHttp;
+        // The store client, which sends the token, is used only for a file on the remote store's
+        // own host. A local-folder catalog, GitHub releases and other hosts go through _publicHttp.
+        HttpClient client = release.Source == "store" && !_store.IsLocalFolder && _store.IsStoreHost(release.DownloadUrl)
+            ? _store.Http : _publicHttp;
         if (release.DownloadUrl.IsFile)
         {
             // Local sources are copied whole and report no download progress.

@@ -43,8 +43,13 @@ public sealed class InstalledAppsStore
             }
             catch (Exception ex) when (ex is JsonException or IOException)
             {
-                // An unreadable or malformed file counts as an empty list, and the next Save
-                // overwrites it.
+                // An unreadable or malformed file counts as an empty list. A malformed one is
+                // cached, and the next Save overwrites it; an unreadable one (locked for a moment)
+                // is not, so the next call reads it again before anything is saved over it.
+                if (ex is IOException)
+                {
+                    return [];
+                }
                 this._cache = [];
             }
 

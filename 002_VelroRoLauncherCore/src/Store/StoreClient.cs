@@ -19,6 +19,7 @@ namespace VelroRo.Launcher.Core.Store;
 public sealed class StoreClient : IDisposable
 {
     private readonly HttpClient _http;
+    private readonly HttpClient _publicHttp;   // icons on another host - never the token
     private string _storeUrl;
     private string? _token;
 
@@ -31,6 +32,8 @@ public sealed class StoreClient : IDisposable
         _http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
         _http.DefaultRequestHeaders.UserAgent.ParseAdd(userAgent);
         _http.DefaultRequestHeaders.Accept.ParseAdd("application/json");
+        _publicHttp = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        _publicHttp.DefaultRequestHeaders.UserAgent.ParseAdd(userAgent);
         _storeUrl = storeUrl;
         Configure(storeUrl, token);
     }
@@ -45,6 +48,14 @@ public sealed class StoreClient : IDisposable
     /// </summary>
     public static bool IsFolder(string storeUrl) =>
         !Uri.TryCreate(storeUrl, UriKind.Absolute, out var u) || u.IsFile;
+
+    /// <summary>
+    /// True when <paramref name="url"/> has the store's scheme, host and port: the only place the
+    /// access token is sent to.
+    /// </summary>
+    public bool IsStoreHost(Uri url) =>
+        Uri.TryCreate(_storeUrl, UriKind.Absolute, out var store) && url.IsAbsoluteUri
+        && Uri.Compare(store, url, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0;
 
     public void Configure(string storeUrl, string? token)
     {
@@ -131,7 +142,9 @@ public sealed class StoreClient : IDisposable
         }
 
         if (string.IsNullOrEmpty(app.IconUrl)) return false;
-        using var response = await _http.GetAsync(app.IconUrl, ct);
+        // An icon on another host is fetched without the token.
+        var client = IsStoreHost(new Uri(app.IconUrl, UriKind.RelativeOrAbsolute)) ? _http : _publicHttp;
+        using var response = await client.GetAsync(app.IconUrl, ct);
         // A failed icon fetch is not an error; it simply means no icon.
         if (!response.IsSuccessStatusCode) return false;
         var bytes = await response.Content.ReadAsByteArrayAsync(ct);
@@ -173,5 +186,9 @@ public sealed class StoreClient : IDisposable
 
     private static string Truncate(string text) => text.Length <= 200 ? text : text[..200] + "…";
 
-    public void Dispose() => _http.Dispose();
+    public void Dispose()
+    {
+        _http.Dispose();
+        _publicHttp.Dispose();
+    }
 }
