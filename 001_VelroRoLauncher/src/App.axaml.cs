@@ -91,8 +91,8 @@ public class App : Application
             _viewModel.ExitRequested = () => Exit(desktop);
             _window = new MainWindow { DataContext = _viewModel };
             _window.Closing += OnMainWindowClosing;
-            // Closing the main window no longer ends the process, so every way out must call
-            // Shutdown itself, through Exit or the updater.
+            // Closing the main window no longer ends the process, so every way out, the updater's
+            // too, must call Shutdown itself, through Exit.
             desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
             if (!headless)
             {
@@ -120,7 +120,7 @@ public class App : Application
             // Only a minimised start, with the tray option on and a tray icon possible, stays
             // hidden; otherwise the window shows. The lifetime shows its MainWindow itself after
             // this method, so a hidden start leaves it unset.
-            if (request.Minimized && host.Settings.RunInTray && !headless)
+            if (request.Minimized && host.Settings.RunInTray && _tray is not null)
             {
                 AppLog.For("app").Information("Started minimised to the tray");
             }
@@ -334,7 +334,7 @@ public class App : Application
     /// Self-update from the store's channel manifest. The channel is the saved setting, and a changed
     /// channel is saved back. Off when the store is a local folder.
     /// </summary>
-    private static void StartUpdater(IClassicDesktopStyleApplicationLifetime desktop, LauncherHost host)
+    private void StartUpdater(IClassicDesktopStyleApplicationLifetime desktop, LauncherHost host)
     {
         if (host.Store.IsLocalFolder)
         {
@@ -356,7 +356,8 @@ public class App : Application
                 host.Settings.UpdateChannel = ch.ToString();
                 host.SaveSettings(host.Settings);
             },
-            ExitApplication = () => desktop.Shutdown(),
+            // Through Exit, so the Closing handler lets the window go instead of hiding it.
+            ExitApplication = () => Exit(desktop),
             Log = message => AppLog.For("update").Information("{Message}", message),
         };
         Updater.Start(options);

@@ -1,7 +1,10 @@
+using System.Text.Json;
+using Avalonia.Headless.XUnit;
 using VelroRo.Launcher.Core.Install;
 using VelroRo.Launcher.Core.Settings;
 using VelroRo.Launcher.Core.Store;
 using VelroRo.Launcher.Services;
+using VelroRo.Launcher.ViewModels;
 using Xunit;
 
 namespace VelroRo.Launcher.Tests;
@@ -9,6 +12,13 @@ namespace VelroRo.Launcher.Tests;
 /// <summary>The core library's jobs, through InstallEngine, StoreClient and the stores as LauncherHost joins them.</summary>
 public class InstallTests
 {
+    /// <summary>A GitHub release whose latest.json and app.zip are on <paramref name="url"/>, under <paramref name="tag"/>.</summary>
+    private static string GitHubRelease(string url, string tag, bool prerelease, string day) =>
+        $$"""{"prerelease":{{(prerelease ? "true" : "false")}},"published_at":"2026-01-{{day}}T00:00:00Z","assets":[{"name":"latest.json","browser_download_url":"{{url}}/{{tag}}/latest.json"},{"name":"app.zip","browser_download_url":"{{url}}/{{tag}}/app.zip"}]}""";
+
+    private static string Manifest(string version, string? sha = null) =>
+        $$"""{"version":"{{version}}","assets":[{"rid":"{{InstallEngine.CurrentRid}}","file":"app.zip","sha256":"{{sha}}","executable":"hello.exe"}]}""";
+
     private static async Task<InstalledApp> InstallHelloAsync(LauncherHost host)
     {
         StoreApp app = (await host.Store.GetAppAsync("hello", default))!;
@@ -167,15 +177,11 @@ public class InstallTests
         using var store = new TestStore();
         string sha = store.Zip("app.zip", "hello.exe");
         Loopback? server = null;
-        string Release(string tag, bool prerelease, string day) =>
-            $$"""{"prerelease":{{(prerelease ? "true" : "false")}},"published_at":"2026-01-{{day}}T00:00:00Z","assets":[{"name":"latest.json","browser_download_url":"{{server!.Url}}/{{tag}}/latest.json"},{"name":"app.zip","browser_download_url":"{{server.Url}}/{{tag}}/app.zip"}]}""";
-        string Manifest(string version) =>
-            $$"""{"version":"{{version}}","assets":[{"rid":"{{InstallEngine.CurrentRid}}","file":"app.zip","sha256":"{{sha}}","executable":"hello.exe"}]}""";
         server = new Loopback(r => r.Url!.AbsolutePath switch
         {
-            "/repos/owner/tool/releases" => (200, $"[{Release("v1", false, "01")},{Release("n2", true, "05")}]"),
-            "/v1/latest.json" => (200, Manifest("1.0.0")),
-            "/n2/latest.json" => (200, Manifest("2.0.0-nightly.2")),
+            "/repos/owner/tool/releases" => (200, $"[{GitHubRelease(server!.Url, "v1", false, "01")},{GitHubRelease(server.Url, "n2", true, "05")}]"),
+            "/v1/latest.json" => (200, Manifest("1.0.0", sha)),
+            "/n2/latest.json" => (200, Manifest("2.0.0-nightly.2", sha)),
             "/v1/app.zip" => (200, "@" + Path.Combine(store.StoreDir, "app.zip")),
             _ => (404, ""),
         });
@@ -191,6 +197,48 @@ public class InstallTests
         Assert.Equal(("1.0.0", "github"), (stable!.Version, stable.Source));
         Assert.True(File.Exists(installed.ExecutablePath(host.Paths)));
         server.Dispose();
+    }
+
+    // In this class, beside the test above, because both point VELRORO_GITHUB_API at their own server.
+    [AvaloniaFact]
+    public async Task A_channel_switched_twice_keeps_the_release_of_the_last_choice_whichever_resolve_ends_last()
+    {
+        using var store = new TestStore();
+        using var gate = new ManualResetEventSlim();
+        string stable = "1.0.0";
+        using var slow = new Loopback(_ =>
+        {
+            gate.Wait();
+            return (200, Manifest("2.0.0-nightly.1"));
+        });
+        Loopback? api = null;
+        api = new Loopback(r => r.Url!.AbsolutePath switch
+        {
+            "/repos/owner/tool/releases" => (200, $"[{GitHubRelease(api!.Url, "v1", false, "01")},{GitHubRelease(slow.Url, "n1", true, "02")}]"),
+            "/v1/latest.json" => (200, Manifest(stable)),
+            _ => (404, ""),
+        });
+        Environment.SetEnvironmentVariable("VELRORO_GITHUB_API", api.Url);
+        var tool = new StoreApp { Name = "tool", Kind = "gitHub", RepoUrl = "https://github.com/owner/tool" };
+        File.WriteAllText(Path.Combine(store.StoreDir, "apps.json"), JsonSerializer.Serialize(new[] { tool }, StoreJson.Options));
+        using LauncherHost host = store.Host();
+        var vm = new MainWindowViewModel(host);
+        await vm.ReloadAsync();
+        AppItemViewModel item = vm.AllApps.Single();
+        Assert.Equal("1.0.0", item.LatestVersion);
+
+        // The nightly resolves wait at the gate while the switch back to stable resolves.
+        item.IsNightly = true;
+        Task late = item.ResolveAsync(default);
+        stable = "1.1.0";
+        item.IsStable = true;
+        await Wait.Until(() => item.LatestVersion == "1.1.0");
+        gate.Set();
+        await late;
+
+        Assert.Equal(("Stable", "1.1.0"), (item.Channel, item.LatestVersion));
+        vm.Shutdown();
+        api.Dispose();
     }
 
     [Fact]

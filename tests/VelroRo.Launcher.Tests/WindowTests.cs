@@ -80,6 +80,10 @@ public class WindowTests
         Assert.Equal(("1.0.0", "Launch"), (hello.InstalledVersion, hello.PrimaryActionText));
         hello.Launch();
         await Wait.Until(() => File.Exists(Path.Combine(hello.InstallDir, "hello.exe.ran")));
+        // With no build published, the installed app still launches from its main button.
+        store.Publish();
+        await vm.ReloadAsync();
+        Assert.Equal(("Launch", true), (hello.PrimaryActionText, hello.CanPrimary));
 
         StoreRelease v11 = TestStore.Release("1.1.0", store.Zip("hello-1.1.0.zip", "hello.exe"), 2);
         store.Publish(v1, v11);

@@ -32,15 +32,15 @@ public sealed partial class AppItemViewModel : ObservableObject
     [ObservableProperty] private string _tagsText = "";
     [ObservableProperty] private Bitmap? _icon;
     [NotifyPropertyChangedFor(nameof(CanInstall), nameof(CanPrimary), nameof(CanUpdate), nameof(CanLaunch),
-        nameof(CanUninstall), nameof(StatusChipText), nameof(StatusIsAccent))]
+        nameof(CanUninstall), nameof(StatusChipText), nameof(StatusIsAccent), nameof(StatusIsRunning))]
     [ObservableProperty] private bool _isBusy;
     [ObservableProperty] private double _progress;
     [ObservableProperty] private string _progressText = "";
-    [ObservableProperty] private string _phaseText = "";
+    [NotifyPropertyChangedFor(nameof(StatusChipText))] [ObservableProperty] private string _phaseText = "";
     [NotifyPropertyChangedFor(nameof(HasError))] [ObservableProperty] private string? _error;
     [NotifyPropertyChangedFor(nameof(StatusChipText), nameof(StatusIsRunning), nameof(CanUninstall))]
     [ObservableProperty] private bool _isRunning;
-    [NotifyPropertyChangedFor(nameof(StatusChipText), nameof(StatusIsWarn))]
+    [NotifyPropertyChangedFor(nameof(StatusChipText), nameof(StatusIsWarn), nameof(CanLaunch), nameof(CanPrimary))]
     [ObservableProperty] private bool _isMissingOnDisk;
 
     [NotifyPropertyChangedFor(nameof(LatestVersion), nameof(LatestText), nameof(HasUpdate), nameof(CanInstall),
@@ -51,7 +51,7 @@ public sealed partial class AppItemViewModel : ObservableObject
 
     /// <summary>Why <see cref="Latest"/> is empty, when the last resolve failed (rate limit, no network...).
     /// Empty when there is simply nothing built for the channel, or it has not been resolved yet.</summary>
-    [NotifyPropertyChangedFor(nameof(HasResolveError))]
+    [NotifyPropertyChangedFor(nameof(HasResolveError), nameof(StatusChipText))]
     [ObservableProperty] private string? _resolveError;
 
     public AppItemViewModel(MainWindowViewModel main, StoreApp? store, InstalledApp? installed)
@@ -171,7 +171,7 @@ public sealed partial class AppItemViewModel : ObservableObject
     public bool CanInstall => !IsBusy && IsDesktop && Latest is not null && !IsSelf;
 
     /// <summary>Install, update, launch or open - whatever the main column button does now.</summary>
-    public bool CanPrimary => IsWeb ? HasHomepage || HasPageUrl : CanInstall;
+    public bool CanPrimary => IsWeb ? HasHomepage || HasPageUrl : IsInstalled && !HasUpdate ? CanLaunch : CanInstall;
     public bool CanUpdate => CanInstall && IsInstalled && HasUpdate;
     public bool CanLaunch => !IsBusy && IsInstalled && !IsMissingOnDisk;
     public bool CanUninstall => !IsBusy && IsInstalled && !IsRunning;
@@ -299,11 +299,12 @@ public sealed partial class AppItemViewModel : ObservableObject
 
         ResolvedRelease? result = null;
         string? error = null;
+        var channel = Channel;
         try
         {
             // ConfigureAwait(false) lets the rest of this method run off the UI thread. That is
             // why every property write below goes through the dispatcher.
-            result = await _main.Host.Engine.ResolveAsync(Store, Channel, ct).ConfigureAwait(false);
+            result = await _main.Host.Engine.ResolveAsync(Store, channel, ct).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
@@ -313,11 +314,16 @@ public sealed partial class AppItemViewModel : ObservableObject
         catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidOperationException or JsonException)
         {
             error = ex.Message;
-            AppLog.For("store").Warning("Could not resolve {App} on {Channel}: {Error}", Name, Channel, ex.Message);
+            AppLog.For("store").Warning("Could not resolve {App} on {Channel}: {Error}", Name, channel, ex.Message);
         }
 
         await Dispatcher.UIThread.InvokeAsync(() =>
         {
+            // The channel was switched meanwhile: the resolve that the switch started fills the card.
+            if (channel != Channel)
+            {
+                return;
+            }
             Latest = result;
             ResolveError = error;
             // PrimaryActionIcon depends on HasUpdate but is not in Latest's notify list, so it is
@@ -410,8 +416,6 @@ public sealed partial class AppItemViewModel : ObservableObject
                 _ => "Resolving",
             };
             ProgressText = p.Detail ?? "";
-            // PhaseText does not notify StatusChipText, and the chip shows the phase while busy.
-            OnPropertyChanged(nameof(StatusChipText));
         });
 
         try
