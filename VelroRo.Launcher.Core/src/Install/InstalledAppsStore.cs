@@ -1,4 +1,5 @@
 using System.Text.Json;
+using VelroRo.Launcher.Core.Store;
 
 namespace VelroRo.Launcher.Core.Install;
 
@@ -13,33 +14,33 @@ public sealed class InstalledAppsStore
 
     public InstalledAppsStore(LauncherPaths paths)
     {
-        this._paths = paths;
+        _paths = paths;
     }
 
     public IReadOnlyList<InstalledApp> Load()
     {
-        lock (this._gate)
+        lock (_gate)
         {
-            if (this._cache is not null)
+            if (_cache is not null)
             {
-                return this._cache;
+                return _cache;
             }
 
             try
             {
                 List<InstalledApp> loaded;
-                if (!File.Exists(this._paths.InstalledFile))
+                if (!File.Exists(_paths.InstalledFile))
                 {
                     loaded = [];
                 }
                 else
                 {
                     loaded = JsonSerializer.Deserialize<List<InstalledApp>>(
-                        File.ReadAllText(this._paths.InstalledFile),
-                        VelroRo.Launcher.Core.Store.StoreJson.Options
+                        File.ReadAllText(_paths.InstalledFile),
+                        StoreJson.Options
                     ) ?? [];
                 }
-                this._cache = loaded;
+                _cache = loaded;
             }
             catch (Exception ex) when (ex is JsonException or IOException)
             {
@@ -50,20 +51,17 @@ public sealed class InstalledAppsStore
                 {
                     return [];
                 }
-                this._cache = [];
+                _cache = [];
             }
 
-            return this._cache!;
+            return _cache!;
         }
     }
 
     /// <summary>Returns the installed entry for <paramref name="name"/>, or null when not installed.</summary>
     public InstalledApp? Find(string name)
     {
-        return this.Load().FirstOrDefault(delegate(InstalledApp a)
-        {
-            return a.Name.Equals(name, StringComparison.OrdinalIgnoreCase);
-        });
+        return Load().FirstOrDefault(a => a.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>Adds or replaces the record for <paramref name="app"/> (matched by name, case-insensitively).</summary>
@@ -71,45 +69,38 @@ public sealed class InstalledAppsStore
     {
         // Holding the lock across load and save stops two concurrent writers from losing each
         // other's change; Load re-enters the same lock.
-        lock (this._gate)
+        lock (_gate)
         {
-            List<InstalledApp> list = this.Load().ToList<InstalledApp>();
+            List<InstalledApp> list = Load().ToList();
             // Every case-insensitive match is removed, so duplicates read from the file collapse
             // into one entry.
-            list.RemoveAll(delegate(InstalledApp a)
-            {
-                return a.Name.Equals(app.Name, StringComparison.OrdinalIgnoreCase);
-            });
+            list.RemoveAll(a => a.Name.Equals(app.Name, StringComparison.OrdinalIgnoreCase));
             list.Add(app);
-            this.Save(list);
+            Save(list);
         }
     }
 
     /// <summary>Forgets the record for <paramref name="name"/>; a no-op when it isn't recorded.</summary>
     public void Remove(string name)
     {
-        lock (this._gate)
+        lock (_gate)
         {
-            List<InstalledApp> remaining = (from a in this.Load()
-                                            where !a.Name.Equals(name, StringComparison.OrdinalIgnoreCase)
-                                            select a).ToList<InstalledApp>();
-            this.Save(remaining);
+            List<InstalledApp> remaining = Load().Where(a => !a.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).ToList();
+            Save(remaining);
         }
     }
 
     private void Save(List<InstalledApp> list)
     {
-        Directory.CreateDirectory(this._paths.DataDirectory);
+        Directory.CreateDirectory(_paths.DataDirectory);
         // Writing beside the target and then moving it means a failed write leaves the previous
         // file intact.
-        string tempPath = this._paths.InstalledFile + ".tmp";
-        File.WriteAllText(tempPath, JsonSerializer.Serialize<List<InstalledApp>>(list.OrderBy<InstalledApp, string>(delegate(InstalledApp a)
-        {
-            return a.Name;
-        }, StringComparer.OrdinalIgnoreCase).ToList<InstalledApp>(), VelroRo.Launcher.Core.Store.StoreJson.Options));
-        File.Move(tempPath, this._paths.InstalledFile, overwrite: true);
+        string tempPath = _paths.InstalledFile + ".tmp";
+        File.WriteAllText(tempPath, JsonSerializer.Serialize(list.OrderBy(a => a.Name, StringComparer.OrdinalIgnoreCase).ToList(),
+            StoreJson.Options));
+        File.Move(tempPath, _paths.InstalledFile, overwrite: true);
         // The cache keeps the caller's order; only the file is sorted by name.
-        this._cache = list;
+        _cache = list;
     }
 
     private LauncherPaths _paths;

@@ -2,7 +2,7 @@ using VelroRo.AutoUpdate;
 
 namespace VelroRo.Launcher.Core.Install;
 
-/// <summary>A concrete, installable release of an app, resolved from a <see cref="ReleaseSource"/>.</summary>
+/// <summary>A concrete, installable release of an app, as <see cref="InstallEngine.ResolveAsync"/> finds it.</summary>
 /// <param name="Version">Raw version string as the source reported it.</param>
 /// <param name="DownloadUrl">Where to fetch the installer from.</param>
 /// <param name="FileName">Installer file name.</param>
@@ -20,10 +20,9 @@ public sealed record ResolvedRelease(string Version, Uri DownloadUrl, string Fil
         // Parsed on every access rather than stored.
         get
         {
-            SemVersion result;
             // Any version string that fails semver parsing, such as a free-form tag, yields null,
             // so callers must handle a release with no comparable version.
-            return SemVersion.TryParse(this.Version, out result) ? result : null;
+            return SemVersion.TryParse(Version, out var result) ? result : null;
         }
     }
 }
