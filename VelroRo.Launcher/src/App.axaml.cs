@@ -344,8 +344,8 @@ public class App : Application
 
         var storeUrl = host.Store.StoreUrl;
         // The manifest path is {storeUrl}/dl/TorvoVia/<channel in lower case>/latest.json.
-        var options = new UpdateOptions("TorvoVia",
-            new ManifestSource(ch => new Uri($"{storeUrl}/dl/{"TorvoVia"}/{ch.ToString().ToLowerInvariant()}/latest.json")))
+        var options = new UpdateOptions(AppInfo.Name,
+            new ManifestSource(ch => new Uri($"{storeUrl}/dl/{AppInfo.Name}/{ch.ToString().ToLowerInvariant()}/latest.json")))
         {
             // A missing or unparseable saved channel becomes null, leaving the choice to the
             // updater.

@@ -451,7 +451,7 @@ public sealed class InstallEngine
                     app.ResolvedInstallDir(_paths), exe, LauncherExecutable, FolderSize(app.ResolvedInstallDir(_paths)));
             }
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or COMException)
         {
             _log.Warning(e, "Could not fully register {App} with Windows", app.Name);
         }

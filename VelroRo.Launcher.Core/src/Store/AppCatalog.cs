@@ -14,7 +14,7 @@ public sealed class StoreApp
     public string Name { get; set; } = "";
     public string DisplayName { get; set; } = "";
     public string Kind { get; set; } = "desktop";
-    public string[] Tags { get; set; } = System.Array.Empty<string>();
+    public string[] Tags { get; set; } = Array.Empty<string>();
     public bool Private { get; set; }
     public string? Tagline { get; set; }
     public string? Description { get; set; }
@@ -97,7 +97,7 @@ public sealed class StoreHealth
 {
     public string Status { get; set; } = "";
     public string? Version { get; set; }
-    public System.DateTimeOffset CheckedAt { get; set; }
+    public DateTimeOffset CheckedAt { get; set; }
     public string? Error { get; set; }
 }
 
@@ -111,7 +111,7 @@ public sealed class StoreRelease
 {
     public string Version { get; set; } = "";
     public string? Commit { get; set; }
-    public System.DateTimeOffset? PublishedAt { get; set; }
+    public DateTimeOffset? PublishedAt { get; set; }
     public bool Signed { get; set; }
     public string? NotesUrl { get; set; }
     public List<StoreAsset> Assets { get; set; } = new();

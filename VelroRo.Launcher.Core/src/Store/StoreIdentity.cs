@@ -18,5 +18,5 @@ public sealed class StoreIdentity
     /// <summary>
     /// Empty by default, never null unless the JSON sets it so.
     /// </summary>
-    public string[] Entitlements { get; set; } = System.Array.Empty<string>();
+    public string[] Entitlements { get; set; } = Array.Empty<string>();
 }

@@ -82,7 +82,7 @@ public sealed partial class AppItemViewModel : ObservableObject
     public bool IsGitHub => Store?.IsGitHub == true;
     public bool IsDesktop => !IsWeb;
     public bool IsPrivate => Store?.Private == true;
-    public bool IsSelf => Name.Equals("TorvoVia", StringComparison.OrdinalIgnoreCase);
+    public bool IsSelf => Name.Equals(AppInfo.Name, StringComparison.OrdinalIgnoreCase);
     public bool InCatalogue => Store is not null;
     public bool HasTags => !string.IsNullOrEmpty(TagsText);
 
@@ -534,7 +534,7 @@ public sealed partial class AppItemViewModel : ObservableObject
             // thread because the continuation is not guaranteed to run there.
             _ = Task.Delay(1500).ContinueWith(_ => Dispatcher.UIThread.Post(RefreshRunning));
         }
-        catch (Exception ex) when (ex is FileNotFoundException or System.ComponentModel.Win32Exception or InvalidOperationException)
+        catch (Exception ex) when (ex is FileNotFoundException or Win32Exception or InvalidOperationException)
         {
             Error = ex.Message;
             // Only FileNotFoundException marks the files missing; other launch failures clear the

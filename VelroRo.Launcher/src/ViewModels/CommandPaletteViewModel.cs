@@ -109,22 +109,20 @@ public sealed partial class CommandPaletteViewModel : ObservableObject
         // Jump to any app the filters are hiding.
         foreach (var item in vm.AllApps)
         {
-            var captured = item;
             var facts = string.Join(" · ", new[]
             {
-                captured.KindLabel,
-                captured.IsInstalled ? "installed " + captured.InstalledVersion : "",
-                captured.HasUpdate ? "update" : ""
+                item.KindLabel,
+                item.IsInstalled ? "installed " + item.InstalledVersion : "",
+                item.HasUpdate ? "update" : ""
             }.Where(s => !string.IsNullOrEmpty(s)));
-            _all.Add(new("Jump to", captured.KindIcon, captured.DisplayName, facts, "",
-                () => vm.RevealAndSelect(captured)));
+            _all.Add(new("Jump to", item.KindIcon, item.DisplayName, facts, "",
+                () => vm.RevealAndSelect(item)));
         }
 
         foreach (var group in vm.Groups)
         {
-            var captured = group;
-            _all.Add(new("Groups", captured.Icon, captured.Label,
-                $"{captured.Count} applications", "", () => { vm.ShowLogs = false; vm.SelectedGroup = captured; }));
+            _all.Add(new("Groups", group.Icon, group.Label,
+                $"{group.Count} applications", "", () => { vm.ShowLogs = false; vm.SelectedGroup = group; }));
         }
 
         _all.Add(new("App", "fa-solid fa-arrows-rotate", "Refresh catalogue",

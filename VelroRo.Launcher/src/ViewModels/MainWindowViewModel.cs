@@ -212,7 +212,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
 		UpdatesCount = AllApps.Count(a => a.HasUpdate);
 		OnPropertyChanged(nameof(CountsText));
-		TrayTextChanged?.Invoke("VelroRo Launcher" + (UpdatesCount > 0 ? $" · {UpdatesCount} update{(UpdatesCount == 1 ? "" : "s")} available" : ""));
+		TrayTextChanged?.Invoke(AppInfo.DisplayName + (UpdatesCount > 0 ? $" · {UpdatesCount} update{(UpdatesCount == 1 ? "" : "s")} available" : ""));
 
 		// Only these two groups filter on install and update state, which is what changes between
 		// recounts.
