@@ -98,6 +98,12 @@ public class WindowTests
         await vm.UpdateAllCommand.ExecuteAsync(null);
         Assert.Equal("1.1.0", host.Installed.Find("hello")!.Version);
 
+        // A link's channel installs that channel's release, not the one the card held before.
+        store.Publish(v11, TestStore.Release("1.2.0-nightly.1", store.Zip("hello-1.2.0-nightly.1.zip", "hello.exe"), 4));
+        await vm.ReloadAsync();
+        await vm.HandleRequestAsync(LauncherRequest.Parse(["velroro://install/hello?channel=nightly"]));
+        Assert.Equal(("1.2.0-nightly.1", "Nightly"), (host.Installed.Find("hello")!.Version, host.Installed.Find("hello")!.Channel));
+
         Directory.Delete(hello.InstallDir, recursive: true);
         hello.Launch();
         Assert.Equal("MISSING", hello.StatusChipText);

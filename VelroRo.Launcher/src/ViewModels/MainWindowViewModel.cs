@@ -526,10 +526,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
 		switch (request.Action)
 		{
 			case LauncherAction.Install:
-				if (item.Latest is null)
+				if (item.Latest is null || request.Channel is not null)
 				{
-					// Without a resolved latest version, CanInstall and HasUpdate cannot be
-					// judged.
+					// Without a latest version resolved on the requested channel, CanInstall and
+					// HasUpdate cannot be judged.
 					await item.ResolveAsync(CancellationToken.None);
 				}
 
